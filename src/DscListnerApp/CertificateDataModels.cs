@@ -1,0 +1,10 @@
+namespace DscListnerApp
+{
+    /// <summary>
+    /// Declares no members, so its instances carry no data.
+    /// </summary>
+    public class CertificateDataModels
+    {
+
+    }
+}
