@@ -14,6 +14,9 @@ namespace DigitalSignApp
 {
     class Utilities
     {
+        // The address GetClientIP routes toward; a writable setting, so tests can point it at this machine.
+        public static string clientIpRouteAddress = "8.8.8.8";
+
         public static void WriteLog(string msg)
         {
             string logFile = AppDomain.CurrentDomain.BaseDirectory + "ServiceLog.log";
@@ -111,7 +114,7 @@ namespace DigitalSignApp
                     // Connecting a UDP socket sends no packet. It only makes the OS pick the local
                     // interface that routes toward that address, and that interface's IP is read
                     // next.
-                    socket.Connect("8.8.8.8", 65530);
+                    socket.Connect(clientIpRouteAddress, 65530);
                     IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                     localIP = endPoint.Address.ToString();
                 }

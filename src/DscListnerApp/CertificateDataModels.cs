@@ -7,4 +7,8 @@ namespace DscListnerApp
     {
 
     }
+
+    public class TokenCertificates
+    {
+    }
 }

@@ -6,7 +6,7 @@ using WpfDscListnerApp.Classfiles;
 
 namespace DscListnerApp
 {
-    public class Listener
+    public partial class Listener
     {
         //Page Properties
         public static int documentPageNumber;
@@ -21,9 +21,6 @@ namespace DscListnerApp
         public static string timestampUrl;
         public static double pdfVersion;
         public static string applicationVersion;
-        public Listener()
-        {
-        }
         public void SetAppPreferences()
         {
             timestampUrl = ApplicationDefaults.timestampUrl;

@@ -28,4 +28,9 @@ namespace DscListnerApp
         FirstPage = 1,
         LastPage = 2
     }
+
+    public class SaveOptions
+    {
+        public static double pdfVersion;
+    }
 }

@@ -172,7 +172,7 @@ namespace DscListnerApp
         public string certificatePEM { get; set; }
     }
 
-    public class Listener
+    public partial class Listener
     {
         /// <summary>
         /// The members are static, so creating any instance resets isStarted and keepGoing for all
@@ -183,14 +183,7 @@ namespace DscListnerApp
             isStarted = false;
             keepGoing = true;
         }
-        public static bool isStarted { get; set; }
         public static bool keepGoing { get; set; }
-        public static string applicationVersion { get; set; }
-        /// <summary>
-        /// This is a plain static field starting at 8800, and the constructor does not reset it.
-        /// </summary>
-        public static int portNumber = 8800;
-
     }
 
     public class ServiceStatus
@@ -207,6 +200,7 @@ namespace DscListnerApp
             /// </summary>
             public static string uploadLogUrl = "https://dsclogger.example/api/common/submitlog";
             public static string verifyProjectUrl = "https://dsclogger.example/api/common/isregisteredfordsc";
+            public static string timestampUrl = "";
         }
 
     public class ApplicationContent
