@@ -173,6 +173,7 @@ namespace DscListnerApp.ClassFiles
                 PdfSignatureAppearance appearance = stamper.SignatureAppearance;
                 appearance.Reason = docBody.signaturePurpose;
                 appearance.Location = docBody.locationOfSigning;
+                appearance.Acro6Layers = true;
                 int page = docBody.signatureDisplayOn == SignatureDisplayOn.LastPage ? pageCount : 1;
                 appearance.SetVisibleSignature(new Rectangle(docBody.signLeftPosition, docBody.signBottomPosition, docBody.signRightPosition, docBody.signTopPosition), page, null);
                 if (docBody.addScannedSign)
