@@ -41,13 +41,14 @@ namespace WpfDscListnerApp.Tests
         }
 
         [Fact]
-        public void FailedWkHtmlToPdfRunIsNotConverted()
+        public void FailedWkHtmlToPdfRunIsNotConvertedAndLogged()
         {
             HtmlToPdfBody body = Body();
             body.documentMarginTop = -10;
             PdfConvertedDocument converted = new DscProcessing().HtmlToPdfConversion(body);
             Assert.False(converted.isDocumentConverted);
             Assert.Contains("--margin-top", converted.reason);
+            Assert.Contains("HtmlToPdfConversion", File.ReadAllText(System.AppDomain.CurrentDomain.BaseDirectory + "Error.log"));
         }
     }
 }

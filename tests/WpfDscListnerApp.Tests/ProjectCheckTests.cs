@@ -80,6 +80,16 @@ namespace WpfDscListnerApp.Tests
         }
 
         [Fact]
+        public void SavingAProjectTwiceFailsAndIsLogged()
+        {
+            string host = "saved-" + Guid.NewGuid().ToString("N") + ".example";
+            DaLayer dl = new DaLayer();
+            Assert.True(dl.SaveProject(host, 1, 0));
+            Assert.False(dl.SaveProject(host, 1, 0));
+            Assert.Contains("UNIQUE constraint failed: projectstatus.projectUrl", File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "log.txt"));
+        }
+
+        [Fact]
         public async Task OtherProjectIsUnregistered()
         {
             HttpListener server = StartServer(Path.GetTempFileName(), "registered.example");

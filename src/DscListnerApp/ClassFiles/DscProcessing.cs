@@ -153,7 +153,6 @@ namespace DscListnerApp.ClassFiles
             catch (Exception ex)
             {
                 Utilities.WriteErrorLog("StartSigningOnDocument", ex.Message);
-                signedDocument.isDocumentSigned = false;
                 signedDocument.message = "Unable to sign the document.";
                 signedDocument.reason = ex.Message;
             }
@@ -253,7 +252,6 @@ namespace DscListnerApp.ClassFiles
             catch (Exception ex)
             {
                 Utilities.WriteErrorLog("VerifyString", ex.Message);
-                signedDocument.isDocumentSigned = false;
                 signedDocument.message = "Unable to sign the text.";
                 signedDocument.reason = ex.Message;
             }
@@ -299,7 +297,6 @@ namespace DscListnerApp.ClassFiles
             catch (Exception ex)
             {
                 Utilities.WriteErrorLog("HtmlToPdfConversion", ex.Message);
-                convertedDocument.isDocumentConverted = false;
                 convertedDocument.message = "Unable to convert the document.";
                 convertedDocument.reason = ex.Message;
             }

@@ -43,9 +43,16 @@ namespace pc.WkHtmlPort
             {
                 Task<string> error = process.StandardError.ReadToEndAsync();
                 Task output = process.StandardOutput.BaseStream.CopyToAsync(pdf);
-                using (StreamWriter input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
+                try
                 {
-                    input.Write(html);
+                    using (StreamWriter input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
+                    {
+                        input.Write(html);
+                    }
+                }
+                catch (IOException)
+                {
+                    // wkhtmltopdf stopped before reading all of the HTML: its exit code and error text tell why.
                 }
                 output.Wait();
                 process.WaitForExit();
