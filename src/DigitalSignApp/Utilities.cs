@@ -172,22 +172,27 @@ namespace DigitalSignApp
             // The cast drops the fraction, so a width of 120.7 becomes 120.
             int width = (int)graphics.MeasureString(input, font).Width;
             int height = (int)graphics.MeasureString(input, font).Height;
+            graphics.Dispose();
 
             // Resizing the 1x1 bitmap stretches it to the measured size, and the text is then
             // drawn over it in red at the top-left.
-            bitmap = new Bitmap(bitmap, new Size(width, height));
+            using (Bitmap measureBitmap = bitmap)
+                bitmap = new Bitmap(measureBitmap, new Size(width, height));
             graphics = Graphics.FromImage(bitmap);
 
             
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
-            graphics.DrawString(input, font, new SolidBrush(Color.FromArgb(255, 0, 0)), 0, 0);
+            using (var brush = new SolidBrush(Color.FromArgb(255, 0, 0)))
+                graphics.DrawString(input, font, brush, 0, 0);
+            font.Dispose();
             
             graphics.Flush();
             graphics.Dispose();
 
             byte[] imgByte = ImageToByte2(bitmap);
+            bitmap.Dispose();
 
             return imgByte;
         }

@@ -102,6 +102,7 @@ namespace WpfDscListnerApp
                     fontExist = true;
                 }
             }
+            installedFontCollection.Dispose();
             if (fontExist)
             {
                 ManageStartStopButtonDisplay(false);

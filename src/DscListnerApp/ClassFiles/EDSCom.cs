@@ -35,9 +35,9 @@ namespace DscListnerApp.ClassFiles
                 StringContent serialisedData = new StringContent(JsonSerializer.Serialize<ApplicationContent>(eds), Encoding.UTF8, "application/json");
                 using (var httpClient = new HttpClient())
                 {
-                    using (var response = httpClient.PostAsync(ApplicationDefaults.uploadLogUrl, serialisedData))
+                    using (var response = httpClient.PostAsync(ApplicationDefaults.uploadLogUrl, serialisedData).Result)
                     {
-                        string apiResponse = await response.Result.Content.ReadAsStringAsync();
+                        string apiResponse = await response.Content.ReadAsStringAsync();
                         if (apiResponse.Equals("true", StringComparison.InvariantCulture))
                         {
                             return true;
@@ -80,9 +80,9 @@ namespace DscListnerApp.ClassFiles
                         StringContent serialisedData = new StringContent(JsonSerializer.Serialize<ApplicationContent>(edsReq), Encoding.UTF8, "application/json");
                         using (var httpClient = new HttpClient())
                         {
-                            using (var response = httpClient.PostAsync(ApplicationDefaults.verifyProjectUrl, serialisedData))
+                            using (var response = httpClient.PostAsync(ApplicationDefaults.verifyProjectUrl, serialisedData).Result)
                             {
-                                string apiResponse = await response.Result.Content.ReadAsStringAsync();
+                                string apiResponse = await response.Content.ReadAsStringAsync();
                                 if (apiResponse.Equals("true", StringComparison.InvariantCulture))
                                 {
                                     edc.isRegistered = true;

@@ -73,8 +73,10 @@ namespace DscListnerApp.ClassFiles
                     DaLayer dl = new DaLayer();
                     var response = dl.InitializeDB();
                 }
-                catch
-                { }
+                catch (Exception ex)
+                {
+                    Utilities.WriteErrorLog("DscMainThread (InitializeDB) - ", ex.Message);
+                }
                 _isStarted = true;
                 while (_keepGoing)
                 {
@@ -89,10 +91,11 @@ namespace DscListnerApp.ClassFiles
                     }
                     catch (Exception ex)
                     {
-                        if (ex is HttpListenerException)
+                        if (ex is HttpListenerException && !DscListener.IsListening)
                         {
                             break;
                         }
+                        Utilities.WriteErrorLog("DscMainThread (Request) - ", ex.Message);
                     }
                 }
             }
@@ -302,7 +305,7 @@ namespace DscListnerApp.ClassFiles
                 {
                     response.StatusCode = 500;
                     response.ContentType = "application/json; charset=utf-8";
-                    byte[] outdatabfr = Encoding.UTF8.GetBytes(JsonSerializer.Serialize<System.Exception>(ex));
+                    byte[] outdatabfr = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { ex.Message }));
                     response.ContentLength64 = outdatabfr.Length;
                     response.OutputStream.Write(outdatabfr, 0, outdatabfr.Length);
                 }
