@@ -66,8 +66,9 @@ namespace WpfDscListnerApp.Tests
             };
         }
 
-        // Saves the signed PDF and returns what pdfsig says of it, and the page of its signature field.
-        private static string CheckSignedPdf(SignedDocument signed, out int signaturePage)
+        // Saves the signed PDF, checks with pdfsig that its signature is valid and of the given sub-filter,
+        // and returns the file and the page of its signature field.
+        private static string CheckSignedPdf(SignedDocument signed, string subFilter, out int signaturePage)
         {
             Assert.True(signed.isDocumentSigned, signed.message + " " + signed.reason);
             Assert.Equal(Utilities.GenerateSHA256(signed.signedDocumentData), signed.dataHash);
@@ -77,6 +78,7 @@ namespace WpfDscListnerApp.Tests
             File.WriteAllBytes(file, signed.signedDocumentData);
             string report = Run("pdfsig", file);
             Assert.Contains("Signature is Valid", report);
+            Assert.Contains(subFilter, report);
             return file;
         }
 
@@ -90,11 +92,10 @@ namespace WpfDscListnerApp.Tests
             body.addScannedSign = true;
             body.scannedSignData = Utilities.GenerateImageFromText("Signature");
             SignedDocument signed = new DscProcessing().StartSigningOnDocument(body);
-            string file = CheckSignedPdf(signed, out int signaturePage);
+            CheckSignedPdf(signed, "ETSI.CAdES.detached", out int signaturePage);
             Assert.Equal(2, signaturePage);
             Assert.Equal(2, signed.pageCount);
             Assert.Equal("application/pdf", signed.signedDocumentMimeType);
-            Assert.Contains("ETSI.CAdES.detached", Run("pdfsig", file));
         }
 
         [Fact]
@@ -102,9 +103,8 @@ namespace WpfDscListnerApp.Tests
         {
             DocumentBodyForCertificate body = PdfBody(TwoPagePdf());
             body.projectStatus = ProjectStatus.Unregistered;
-            string file = CheckSignedPdf(new DscProcessing().StartSigningOnDocument(body), out int signaturePage);
+            string file = CheckSignedPdf(new DscProcessing().StartSigningOnDocument(body), "adbe.pkcs7.detached", out int signaturePage);
             Assert.Equal(1, signaturePage);
-            Assert.Contains("adbe.pkcs7.detached", Run("pdfsig", file));
             string[] imagePages = Run("pdfimages", "-list " + file).Split('\n').Skip(2)
                 .Where(l => l.Trim().Length > 0).Select(l => l.Trim().Split(' ')[0]).Distinct().ToArray();
             Assert.Equal(new[] { "1", "2" }, imagePages);
