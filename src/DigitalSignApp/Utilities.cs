@@ -62,9 +62,9 @@ namespace DigitalSignApp
         public static string GenerateSHA256(string strData)
         {
             var message = Encoding.UTF8.GetBytes(strData);
-            SHA256Managed hashString = new SHA256Managed();
+            SHA256Managed sha256 = new SHA256Managed();
             string hex = "";
-            var hashValue = hashString.ComputeHash(message);
+            var hashValue = sha256.ComputeHash(message);
             foreach (var x in hashValue)
             {
                 // Two lowercase hex digits per byte make a 64-character string.
@@ -75,9 +75,9 @@ namespace DigitalSignApp
 
         public static string GenerateSHA256(byte[] byteData)
         {
-            SHA256Managed hashString = new SHA256Managed();
+            SHA256Managed sha256 = new SHA256Managed();
             string hex = "";
-            var hashValue = hashString.ComputeHash(byteData);
+            var hashValue = sha256.ComputeHash(byteData);
             foreach (var x in hashValue)
             {
                 hex += string.Format("{0:x2}", x);
@@ -191,13 +191,13 @@ namespace DigitalSignApp
             graphics.Flush();
             graphics.Dispose();
 
-            byte[] imgByte = ImageToByte2(bitmap);
+            byte[] imgByte = ImageToPngBytes(bitmap);
             bitmap.Dispose();
 
             return imgByte;
         }
 
-        private static byte[] ImageToByte2(Image img)
+        private static byte[] ImageToPngBytes(Image img)
         {
             using (var stream = new MemoryStream())
             {

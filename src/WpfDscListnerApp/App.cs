@@ -11,9 +11,9 @@ namespace WpfDscListnerApp
         static Mutex _mutex;
         protected override void OnStartup(StartupEventArgs e)
         {
-            bool aIsNewInstance = false;
-            _mutex = new Mutex(true, "EasyDigiSign", out aIsNewInstance);
-            if (!aIsNewInstance)
+            bool isNewInstance = false;
+            _mutex = new Mutex(true, "EasyDigiSign", out isNewInstance);
+            if (!isNewInstance)
             {
                 System.Windows.MessageBox.Show("An instance is already running");
                 Application.Current.Shutdown();

@@ -66,9 +66,9 @@ namespace WpfDscListnerApp
         }
         public void SetVersion()
         {
-            Version v1 = Utilities.GetApplicationVersion();
-            txt_version.Text = string.Format($"Version {v1.Major}.{v1.Build}");
-            Listener.applicationVersion = string.Format($"Version {v1.Major}.{v1.Build}");
+            Version version = Utilities.GetApplicationVersion();
+            txt_version.Text = string.Format($"Version {version.Major}.{version.Build}");
+            Listener.applicationVersion = string.Format($"Version {version.Major}.{version.Build}");
         }
         private void BtnCheckFont_Click(object sender, RoutedEventArgs e)
         {

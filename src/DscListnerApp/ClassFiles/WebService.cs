@@ -34,14 +34,14 @@ namespace DscListnerApp.ClassFiles
         }
         public static bool StopWebServer()
         {
-            bool isStoped = true;
+            bool isStopped = true;
             _keepGoing = false;
             try
             {
                 lock (DscListener)
                 {
                     DscListener.Stop();
-                    isStoped = false;
+                    isStopped = false;
                 }
                 try
                 {
@@ -56,7 +56,7 @@ namespace DscListnerApp.ClassFiles
             {
                 Utilities.WriteErrorLog("StopWebServer - ", ex.Message);
             }
-            return isStoped;
+            return isStopped;
         }
         //Other methods
         private static async Task DscMainThread()
