@@ -67,8 +67,8 @@ namespace WpfDscListnerApp
         public void SetVersion()
         {
             Version version = Utilities.GetApplicationVersion();
-            txt_version.Text = string.Format($"Version {version.Major}.{version.Build}");
-            Listener.applicationVersion = string.Format($"Version {version.Major}.{version.Build}");
+            txt_version.Text = $"Version {version.Major}.{version.Build}";
+            Listener.applicationVersion = $"Version {version.Major}.{version.Build}";
         }
         private void BtnCheckFont_Click(object sender, RoutedEventArgs e)
         {

@@ -20,7 +20,7 @@ namespace DscListnerApp.ClassFiles
                 if (applicationUrl.Length < 3)
                 {
                     if (request.Headers["Origin"] != null)
-                        applicationUrl = request.Headers["Origin"].ToString();
+                        applicationUrl = request.Headers["Origin"];
                 }
             }
             catch

@@ -71,7 +71,7 @@ namespace DscListnerApp.ClassFiles
                 try //To create and check DB at application start
                 {
                     DaLayer dl = new DaLayer();
-                    var response = dl.InitializeDB();
+                    dl.InitializeDB();
                 }
                 catch (Exception ex)
                 {

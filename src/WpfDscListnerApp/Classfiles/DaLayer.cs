@@ -8,8 +8,7 @@ namespace WpfDscListnerApp.Classfiles
         public ReturnClass.ReturnBool InitializeDB()
         {
             string query = "CREATE TABLE IF NOT EXISTS projectstatus(projectUrl TEXT PRIMARY KEY, isActive INT, isLocal INT)";
-            ReturnClass.ReturnBool result = db.ExecuteInitializationQuery(query);
-            return result;
+            return db.ExecuteInitializationQuery(query);
         }
         public bool IsDbExists()
         {
